@@ -358,22 +358,22 @@ namespace plugins
                     nota.iss_retido = "D";
                 }
             }
-            nota.aliq_iss = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorIss).ToString();
+            nota.aliq_iss = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorIss).ToString();
             nota.valor_iss = infNfse.Servico.Valores.ValorIss.ToString();
             nota.bc_pis = bcBase.ToString();
-            nota.aliq_pis = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorPis).ToString();
+            nota.aliq_pis = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorPis).ToString();
             nota.valor_pis = infNfse.Servico.Valores.ValorPis.ToString();
             nota.bc_cofins = bcBase.ToString();
-            nota.aliq_cofins = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorCofins).ToString();
+            nota.aliq_cofins = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorCofins).ToString();
             nota.valor_cofins = infNfse.Servico.Valores.ValorCofins.ToString();
             nota.bc_csll = bcBase.ToString();
-            nota.aliq_csll = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorCsll).ToString();
+            nota.aliq_csll = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorCsll).ToString();
             nota.valor_csll = infNfse.Servico.Valores.ValorCsll.ToString();
             nota.bc_irrf = bcBase.ToString();
-            nota.aliq_irrf = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorIr).ToString();
+            nota.aliq_irrf = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorIr).ToString();
             nota.valor_irrf = infNfse.Servico.Valores.ValorIr.ToString();
             nota.bc_inss = bcBase.ToString();
-            nota.aliq_inss = Funcoes.FunGenericas.calculaAliquota(bcBase, infNfse.Servico.Valores.ValorInss).ToString();
+            nota.aliq_inss = calculaAliquota(bcBase, infNfse.Servico.Valores.ValorInss).ToString();
             nota.valor_inss = infNfse.Servico.Valores.ValorInss.ToString();
             nota.sistema_gerador = "Beltaro Integrador";
             nota.serie_rps = infNfse.Rps.IdentificacaoRps.Serie;
