@@ -487,7 +487,7 @@ namespace plugins
                     return response.StatusDescription;
                 }
             }
-            catch (WebException we)
+            catch (WebException we) when (we.Response != null)
             {
                 Console.WriteLine("\r\nWebException Raised. The following error occurred : {0}", we.Status);
                 using (var streamReader = new StreamReader(we.Response.GetResponseStream()))

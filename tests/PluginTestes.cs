@@ -116,6 +116,27 @@ public class PluginTestes : IDisposable
     }
 
     [Fact]
+    public void Conexao_que_cai_no_envio_volta_como_E99()
+    {
+        // no lugar do web service, um que aceita o login e fecha a conexão do envio sem responder
+        var ouvinte = new TcpListener(IPAddress.Loopback, 0);
+        ouvinte.Start();
+        new Thread(() =>
+        {
+            using (var login = ouvinte.AcceptSocket())
+            {
+                login.Send("HTTP/1.1 200 OK\r\nContent-Length: 5\r\nConnection: close\r\n\r\ntoken"u8);
+                login.Shutdown(SocketShutdown.Send);
+                while (login.Receive(new byte[4096]) > 0) { }
+            }
+            ouvinte.AcceptSocket().Close();
+        }) { IsBackground = true }.Start();
+        var resposta = Integrador.Executar("EnviarLoteRps", "EnviarLoteRps.xml", $"http://127.0.0.1:{((IPEndPoint)ouvinte.LocalEndpoint).Port}");
+        ouvinte.Stop();
+        Assert.Matches("<Codigo>E99</Codigo><Mensagem>.+</Mensagem>", resposta);
+    }
+
+    [Fact]
     public void Protocolo_rps_e_numero_desconhecidos_dao_E99()
     {
         Assert.Contains("<Situacao>1</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Nota não encontrada", Executar("ConsultarLoteRps"));
