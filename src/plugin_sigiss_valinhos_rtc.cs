@@ -91,14 +91,15 @@ namespace plugins
                     Directory.CreateDirectory("lotes");
 
                 string chave = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + nodeNumeroNfse[0].InnerText;
-                StreamWriter fil_cache = new StreamWriter($@"lotes\{chave}");
-                fil_cache.WriteLine(nodeNumeroNfse[0].InnerText);
-                fil_cache.WriteLine(nodeSerieRps[0].InnerText);
-                fil_cache.WriteLine(nodecnpj[0].InnerText);
-                fil_cache.WriteLine(nodeim[0].InnerText);
-                fil_cache.WriteLine(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio);
-                fil_cache.WriteLine(Convert.ToDateTime(nodeEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00");
-                fil_cache.Close();
+                using (StreamWriter fil_cache = new StreamWriter($@"lotes\{chave}"))
+                {
+                    fil_cache.WriteLine(nodeNumeroNfse[0].InnerText);
+                    fil_cache.WriteLine(nodeSerieRps[0].InnerText);
+                    fil_cache.WriteLine(nodecnpj[0].InnerText);
+                    fil_cache.WriteLine(nodeim[0].InnerText);
+                    fil_cache.WriteLine(envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio);
+                    fil_cache.WriteLine(Convert.ToDateTime(nodeEmissao[0].InnerText).ToString("yyyy-MM-dd") + "T00:00:00");
+                }
 
             }
             catch(Exception erro)
@@ -139,6 +140,8 @@ namespace plugins
                 XmlNodeList nodeSerieRps = doc.GetElementsByTagName("serie_rps");
                 if (nodeNfse != null && nodeNfse.Count > 0)
                     resposta = $"<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"nfse.xsd\"><Situacao>4</Situacao><ListaNfse>\n<CompNfse><Nfse><InfNfse><Numero>{nodeNfse[0].InnerText}</Numero><CodigoVerificacao>{nodeCodigo[0].InnerText}</CodigoVerificacao><DataEmissao>{Convert.ToDateTime(nodeEmissao[0].InnerText).ToString("yyyy-MM-dd")}T00:00:00</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>{nodeRps[0].InnerText}</Numero><Serie>{nodeSerieRps[0].InnerText}</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>{Convert.ToDateTime(nodeEmissao[0].InnerText).ToString("yyyy-MM-dd")}T00:00:00</DataEmissao> <Status>0</Status></Rps><Competencia>{Convert.ToDateTime(nodeEmissao[0].InnerText).ToString("yyyy-MM-dd")}T00:00:00</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
+                else
+                    throw new Exception("numero_nf não encontrado no retorno");
             }
             catch (Exception erro)
             {
