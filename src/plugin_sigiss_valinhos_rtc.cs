@@ -275,7 +275,6 @@ namespace plugins
         private nfse_sigiss_valinhos_rtc.notafiscal ConverteEnviarLoteRpsEnvio(BeltaroEnviarLoteRpsEnvio envio)
         {
             var nota = new nfse_sigiss_valinhos_rtc.notafiscal();
-            nota = new nfse_sigiss_valinhos_rtc.notafiscal();
             tcInfDeclaracaoPrestacaoServico infNfse = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             decimal bcBase = infNfse.Servico.Valores.ValorServicos;
 
@@ -627,7 +626,6 @@ namespace plugins
         {
 
             string Serie = Funcoes.FunGenericas.BuscaComplementosConfigurador(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, "SerieNFSE").ToUpper();
-            FormataNumero(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             string retorno = "";
             string chave = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item + "." + FormataNumero(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero).TrimStart('0');
             try
