@@ -679,9 +679,7 @@ namespace plugins
 
             DateTime dateTime = DateTime.ParseExact(originalString, inputFormat, System.Globalization.CultureInfo.InvariantCulture);
 
-            string data = dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-
-            return data;
+            return dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private string num(string entrada, int tam)
